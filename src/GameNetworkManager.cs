@@ -60,6 +60,7 @@ public class GameNetworkManager : MonoBehaviour
         // Direct cast throws if the configured transport is some other type, so the null check
         // below only catches an unset transport.
         transport = (FacepunchTransport)NetworkManager.Singleton.NetworkConfig.NetworkTransport;
+        NetworkManager.Singleton.OnServerStarted += OnServerStarted;
 
         //Transport
         if (transport == null)
