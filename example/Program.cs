@@ -60,7 +60,7 @@ Show("Quit");
 
 void Show(string _step)
 {
-    Console.WriteLine($"== {_step}: buttons {(scene.Buttons.alpha > 0.0f ? "shown" : "hidden")}, players {UnityEngine.Object.FindObjectsOfType<PlayerNetwork>().Length}");
+    Console.WriteLine($"== {_step}: buttons {(scene.Buttons.alpha > 0.0f ? "shown" : "hidden")}, players {UnityEngine.Object.FindObjectsOfType<PlayerNetwork>().Length}, cards {scene.Cards.childCount}");
     foreach (var slot in scene.Slots)
         Console.WriteLine($"   [{slot.clientId}] {slot.playerCardText.text}, alpha {slot.playerCardAvatar.color.a}");
 }

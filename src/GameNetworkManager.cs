@@ -169,7 +169,7 @@ public class GameNetworkManager : MonoBehaviour
     {
         if (_result != Result.OK)
         {
-            if (NetworkManager.Singleton.LogLevel == LogLevel.Error)
+            if (NetworkManager.Singleton.LogLevel <= LogLevel.Error)
                 Debug.LogError($"[Steam] Lobby could not be created! {_result}", this);
             return;
         }
@@ -190,7 +190,9 @@ public class GameNetworkManager : MonoBehaviour
         foreach (Friend member in _lobby.Members)
         {
             var data = AddPlayerData(member.Name, member.Id);
-            SpawnPlayerRpc(data.clientId);
+            // Only the server spawns players; a client entering a lobby is not one yet.
+            if (NetworkManager.Singleton.IsHost)
+                SpawnPlayerRpc(data.clientId);
         }
 
         //Handle UNET
@@ -269,7 +271,7 @@ public class GameNetworkManager : MonoBehaviour
         RoomEnter joinedLobby = await _lobby.Join();
         if (joinedLobby != RoomEnter.Success)
         {
-            if (NetworkManager.Singleton.LogLevel == LogLevel.Error)
+            if (NetworkManager.Singleton.LogLevel <= LogLevel.Error)
                 Debug.LogError($"[Steam] Could not join lobby! \n Code: {joinedLobby}", this);
             return;
         }
@@ -370,7 +372,7 @@ public class GameNetworkManager : MonoBehaviour
     {
         if (!SteamClient.IsValid)
         {
-            if (NetworkManager.Singleton.LogLevel == LogLevel.Error)
+            if (NetworkManager.Singleton.LogLevel <= LogLevel.Error)
                 Debug.LogError($"[Steam] Failed to start Host, Invalid Client!", this);
             return;
         }
@@ -398,7 +400,7 @@ public class GameNetworkManager : MonoBehaviour
         }
         else
         {
-            if (NetworkManager.Singleton.LogLevel == LogLevel.Error)
+            if (NetworkManager.Singleton.LogLevel <= LogLevel.Error)
                 Debug.LogError($"[UNET] Failed to start Client", this);
             buttonCanvas.alpha = 1.0f;
         }
@@ -409,9 +411,10 @@ public class GameNetworkManager : MonoBehaviour
         if (NetworkManager.Singleton.LogLevel == LogLevel.Developer)
             Debug.Log("Disconnect Called", this);
 
-        // Leaving the lobby and clearing slots before Shutdown; the clear drops references only,
-        // card objects stay in the scene.
+        // Leaving the lobby and clearing slots and their cards before Shutdown.
         CurrentLobby?.Leave();
+        foreach (var data in playerData)
+            Destroy(data.playerCard);
         playerData.Clear();
         buttonCanvas.alpha = 1.0f;
 

@@ -93,6 +93,10 @@ namespace Unity.Netcode
 
         public void SpawnWithOwnership(ulong _clientId)
         {
+            //Only the server spawns; here the host is the only server
+            if (!NetworkManager.Singleton.IsHost)
+                throw new InvalidOperationException("Only the server can spawn network objects");
+
             OwnerClientId = _clientId;
             foreach (var behaviour in gameObject.components.OfType<NetworkBehaviour>().ToArray())
                 behaviour.OnNetworkSpawn();

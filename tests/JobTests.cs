@@ -146,6 +146,7 @@ public class JobTests : IDisposable
         {
             Assert.DoesNotContain(_lobby.Members, member => member.Id == SteamClient.SteamId);
             Assert.Empty(scene.Slots);
+            Assert.Equal(0, scene.Cards.childCount);
             Assert.Equal(1.0f, scene.Buttons.alpha);
             Assert.False(scene.Network.IsClient);
         }
@@ -169,9 +170,9 @@ public class JobTests : IDisposable
     {
         Host();
         PlayerNetwork owned = scene.Player(0);
-        scene.Game.Disconnect();
-        JoinDorasLobby(4);
-        PlayerNetwork other = scene.Player(1);
+        //Client 1's player, as the host spawns it
+        var other = UnityEngine.Object.Instantiate(owned.gameObject, Vector3.zero, Quaternion.identity).GetComponent<PlayerNetwork>();
+        other.GetComponent<NetworkObject>().SpawnWithOwnership(1);
         Assert.NotNull(owned.GetComponent<PlayerInput>());
         Assert.Null(other.GetComponent<PlayerInput>());
 
