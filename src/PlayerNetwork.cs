@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel.Design.Serialization;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
