@@ -27,7 +27,7 @@ public class PlayerNetwork : NetworkBehaviour
     [SerializeField]
     private float moveSpeed = 3f;
 
-    Vector3 _moveDir = new Vector3(0, 0, 0);
+    Vector3 _moveDir = Vector3.zero;
 
     private void Update()
     {
